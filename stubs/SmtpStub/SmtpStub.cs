@@ -44,21 +44,13 @@ namespace SmptClient
             await new SmtpServer.SmtpServer(options, services).StartAsync(CancellationToken.None);
         }
 
-        /// <summary>
-        /// Saves the message as received to a new .eml file and prints its path.
-        /// </summary>
-        public override async Task<SmtpResponse> SaveAsync(ISessionContext context, IMessageTransaction transaction, ReadOnlySequence<byte> buffer, CancellationToken cancellationToken)
+        // Saves the message as received to a new .eml file and prints its path.
+        public override Task<SmtpResponse> SaveAsync(ISessionContext context, IMessageTransaction transaction, ReadOnlySequence<byte> buffer, CancellationToken cancellationToken)
         {
             string path = Path.Combine(folder, Guid.NewGuid() + ".eml");
-            using (FileStream stream = File.Create(path))
-            {
-                foreach (ReadOnlyMemory<byte> memory in buffer)
-                {
-                    await stream.WriteAsync(memory, cancellationToken);
-                }
-            }
+            File.WriteAllBytes(path, buffer.ToArray());
             Console.WriteLine(path);
-            return SmtpResponse.Ok;
+            return Task.FromResult(SmtpResponse.Ok);
         }
     }
 }
