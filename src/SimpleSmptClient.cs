@@ -27,10 +27,10 @@ namespace SmptClient
 
             try
             {
-                SmtpClient client = new SmtpClient(args[0], Convert.ToInt32(args[1]));
+                using SmtpClient client = new SmtpClient(args[0], Convert.ToInt32(args[1]));
                 MailAddress fromAddress = new
                 MailAddress(args[2]);
-                MailMessage message= new MailMessage();
+                using MailMessage message= new MailMessage();
                 message.From = fromAddress;
                 // args[9] must have a wrapping character at each end, which is stripped; a value
                 // shorter than 2 characters throws ArgumentOutOfRangeException, reported as exit
@@ -80,7 +80,6 @@ namespace SmptClient
                 client.Credentials = new NetworkCredential(args[3], args[4]);
                 client.EnableSsl = Convert.ToBoolean(args[5]);
                 client.Send(message);
-                message.Dispose();
             }
             catch (ArgumentNullException ex1)
             {
