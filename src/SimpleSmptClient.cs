@@ -28,18 +28,15 @@ namespace SmptClient
             try
             {
                 using SmtpClient client = new SmtpClient(args[0], Convert.ToInt32(args[1]));
-                MailAddress fromAddress = new
-                MailAddress(args[2]);
                 using MailMessage message= new MailMessage();
-                message.From = fromAddress;
+                message.From = new MailAddress(args[2]);
                 // args[9] must have a wrapping character at each end, which is stripped; a value
                 // shorter than 2 characters throws ArgumentOutOfRangeException, reported as exit
                 // code 6.
                 string toRaw = args[9].Remove(args[9].Length - 1, 1).Remove(0, 1);
-                char[] delimit = { ' '};
                 // A double space yields an empty entry; its bad address is printed and skipped, so
                 // the send goes ahead with the rest.
-                foreach (string s in toRaw.Split(delimit))
+                foreach (string s in toRaw.Split(' '))
                 {
                     try
                     {
